@@ -160,7 +160,8 @@ namespace DownloadMailTask
                                      _unzip,
                                      _downloadPath,
                                      _writeOption,
-                                     _saveEmailFile);
+                                     _saveEmailFile,
+                                     _fromFilter);
 
             // Any exception from receiving is reduced to its message and a Failure result. The
             // stack trace and inner exceptions are not reported.
