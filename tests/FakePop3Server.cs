@@ -1,3 +1,4 @@
+// Test helper: a fake POP3 server on loopback that serves the given messages for one session.
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -5,7 +6,6 @@ using System.Net.Sockets;
 
 namespace DownloadMailTask.Tests;
 
-// Test helper: a fake POP3 server on loopback that serves the given messages for one session.
 public class FakePop3Server
 {
     private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
