@@ -205,10 +205,10 @@ namespace DownloadMailTask
             try
             {
                 // Creating an instance makes the runtime load the SharpZipLib assembly now, rather
-                // than in the middle of a download.
-                new ICSharpCode.SharpZipLib.Zip.FastZip();
+                // than in the middle of a download. The delegate keeps a load error inside this try.
+                new Action(() => new ICSharpCode.SharpZipLib.Zip.FastZip())();
             }
-            catch (DtsGenericException)
+            catch (Exception)
             {
                 componentEvents.FireError(0, "", "Unable to load ICsharpZipLib library", "", 0);
                 return DTSExecResult.Failure;

@@ -15,7 +15,6 @@ public class VariableDispenser { }
 
 public interface IDTSLogging { }
 
-public class DtsGenericException : Exception { }
 
 public interface IDTSComponentEvents
 {
