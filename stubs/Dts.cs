@@ -15,7 +15,6 @@ public class VariableDispenser { }
 
 public interface IDTSLogging { }
 
-
 public interface IDTSComponentEvents
 {
     void FireError(int errorCode, string subComponent, string description, string helpFile, int helpContext);
